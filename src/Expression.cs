@@ -270,6 +270,12 @@ namespace SyLib {
 					case "^":
 						result = SimplifyForOperatorPower(item);
 						break;
+					case "-":
+						result = item.Items.Count == 1 ? -Simplify(item[0]) : Simplify(item[0]) - Simplify(item[1]);
+						break;
+					case "/":
+						result = Simplify(item[0]) / Simplify(item[1]);
+						break;
 					default:
 						throw new Exception(LangSelection.Errors[Error.UnrecognizedMItemType] + ": " + item.Text);
 				}
@@ -504,9 +510,8 @@ namespace SyLib {
 			// Reciprocals are differentiated through the quotient rule. An operand other than
 			// Variable is skipped here, because its derivative is 0 whatever its flags.
 			if (item.Inverse && (item.Type != MItemType.Operand || item.Text == Variable)) {
-				MItem item2 = item;
-				item2.Inverse = false;
-				return Expression.Differentiate(item2, Variable) / (item ^ (MItem)2);
+				MItem item2 = item.GetItemWithOptions(false, true);
+				return -Expression.Differentiate(item2, Variable) / (item2 ^ (MItem)2);
 			}
 			else if (item.Type == MItemType.Operator) {
 				if (item.Text == "+") {

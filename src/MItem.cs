@@ -70,7 +70,7 @@ namespace SyLib {
 				// Trailing zeros are trimmed so the denominator matches the real decimal places.
 				// For "0.25", num = 25 and den = 10^2 = 100, which reduces to 1/4. For "2.0" the
 				// fraction part is empty, so den = 10^0 = 1.
-				string temp = Convert.ToDouble(Text).ToString("f99").TrimEnd('0');
+				string temp = Convert.ToDecimal(Text).ToString("f99").TrimEnd('0');
 				string[] diviser =  temp.Split(LangSelection.sep);
 			 
 				// The fraction is stored as a "/" operator whose two children are the reduced
@@ -118,7 +118,7 @@ namespace SyLib {
 				return new MItem(c2);
 			if(c2 == (MItem)0)
 				return new MItem(c1);
-			if(c1.IsNumber() && c2.IsNumber())
+			if(c1.IsNumber() && c2.IsNumber() && !c1.Inverse && !c2.Inverse)
 				return (MItem)(c1.ToNumber() + c2.ToNumber());
 			if(c1 is MMatrix && c2 is MMatrix)
 				return (MMatrix)c1 + (MMatrix)c2;
