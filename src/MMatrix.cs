@@ -12,8 +12,8 @@ namespace SyLib {
 			: base(items, LangSelection.Functions[Function.Matrix], MItemType.Function, MItemOrigin.Undefined, negative, inverse) {
 		}
 
-		public int RowCount { get { return this[0] is MMatrix ? Items.Count : 1; } }
-		public int ColumnCount { get { return this[0] is MMatrix ? this[0].Items.Count : Items.Count; } }
+		private int RowCount { get { return this[0] is MMatrix ? Items.Count : 1; } }
+		private int ColumnCount { get { return this[0] is MMatrix ? this[0].Items.Count : Items.Count; } }
 
 		/// <summary>
 		/// The element in row i and column j, counted from 0, negated when the matrix or its row
