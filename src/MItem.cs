@@ -248,7 +248,7 @@ namespace SyLib {
 					for(int i = 0; i < nc1.Items.Count;i++, count1++)
 						values[count1] = nc1[count1];
 					for(int i = 0; i < nc2.Items.Count; i++, count1++) {
-						values[count1] = nc2[i];
+						values[count1] = Create(nc2[i]);
 						// A child taken from an inverted product gets its own Inverse flag
 						// flipped, so 1/(a*b) becomes 1/a * 1/b.
 						values[count1].Inverse = nc2.Inverse ? !values[count1].Inverse : values[count1].Inverse;
@@ -262,7 +262,7 @@ namespace SyLib {
 					values = new MItemList(nc2.Items.Count + 1);
 					values[0] = nc1;
 					for(int i = 1; i < values.Count; i++) {
-						values[i] = nc2[i - 1];
+						values[i] = Create(nc2[i - 1]);
 						values[i].Inverse = nc2.Inverse ? !values[i].Inverse : values[i].Inverse;
 					}
 				} else {
@@ -326,8 +326,11 @@ namespace SyLib {
 			// A negative exponent is rewritten as x^-n = 1/(x^n).
 			if(c2.Negative)
 				return (MItem)1 / (c1 ^ c2.GetItemWithOptions(true, false));
-			if(c1.IsNumber() && c2.IsNumber())
-				return new MItem(Math.Pow((double)c1.ToNumber(), (double)c2.ToNumber()).ToString());
+			if(c1.IsNumber() && c2.IsNumber() && !c2.Inverse) {
+				MItem power = new MItem(Math.Pow((double)c1.ToNumber(), (double)c2.ToNumber()).ToString());
+				power.Inverse = c1.Inverse;
+				return power;
+			}
 			if(c1 is MMatrix && !(c2 is MMatrix))
 				return (MMatrix)c1 ^ c2;
 			// (a^b)^c becomes a^(b*c). This only happens when the power itself is not negated.
@@ -339,10 +342,10 @@ namespace SyLib {
 				MItem result = new MItem(c1);
 				if(c1.Negative) {
 					result.Negative = false;
-					c1[0].Negative = !c1[0].Negative;
+					result[0] = -c1[0];
 				}
 				for(int i = 0; i < c1.Items.Count; i++) {
-					result[i] = c1[i] ^ c2;
+					result[i] = result[i] ^ c2;
 				}
 				return result;
 			} else {

@@ -18,7 +18,8 @@ namespace SyLib
                 c2.Text == "^" &&
                 c1[1] == c2[1] &&
                 c1[1].IsNumber() &&
-                c1[1].GetItemWithOptions(true, false).ToNumber() >= 2)
+                !c1[1].Inverse &&
+                c1[1].ToNumber() >= 2)
             {
                 MItem a, b;
                 bool abEqual;
@@ -192,6 +193,7 @@ namespace SyLib
                                     if (itemsToMultiply[i][k].GetItemWithOptions(true, false) == factors[j])
                                     {
                                         newFactorList.Add(itemsToMultiply[i][k].GetItemWithOptions(true, false));
+                                        break;
                                     }
                                 }
                             }
@@ -238,17 +240,17 @@ namespace SyLib
                                         }
                                     }
 
-                                    // A product stripped of all its factors becomes 1; one left
-                                    // over replaces the product but keeps the product's sign.
+                                    // A product stripped of all its factors becomes 1 or -1, and
+                                    // one left over replaces it; both keep the product's sign.
                                     if (itemsToMultiply[i].Items.Count == 0)
                                     {
-                                        itemsToMultiply[i] = (MItem)1;
+                                        itemsToMultiply[i] = (MItem)(itemsToMultiply[i].Negative ? -1 : 1);
                                     }
                                     else if (itemsToMultiply[i].Items.Count == 1)
                                     {
                                         bool negBuffer = itemsToMultiply[i].Negative;
 
-                                        itemsToMultiply[i] = itemsToMultiply[i][0];
+                                        itemsToMultiply[i] = MItem.Create(itemsToMultiply[i][0]);
 
                                         itemsToMultiply[i].Negative = negBuffer;
                                     }
@@ -419,6 +421,7 @@ namespace SyLib
             else if (inversedExpressions.Items.Count == 0)
             {
                 finalResult = nonInversedExpressions.Items.Count == 1 ? nonInversedExpressions[0] : nonInversedExpressions;
+                finalResult.Inverse = item.Inverse ? !finalResult.Inverse : finalResult.Inverse;
             }
             else if (nonInversedExpressions.Items.Count == 0)
             {

@@ -29,6 +29,7 @@ namespace SyLib.Tests {
 		[InlineData("x^3+y^3", "{x+y}*{x^2-x*y+y^2}")]
 		[InlineData("x^2-y^2", "{x-y}*{x+y}")]
 		[InlineData("x^5-y^5", "{x-y}*{x^4+x^3*y+x^2*y^2+x*y^3+y^4}")]
+		[InlineData("x^{1/2}-y^{1/2}", "x^1/2-y^1/2")]
 		public void SimplifyFactorsPowerSumsAndDifferences(string value, string expected) {
 			Assert.Equal(expected, Simplified(value));
 		}
@@ -46,6 +47,8 @@ namespace SyLib.Tests {
 		[InlineData("2.5*x", "{5*x}/2")]
 		[InlineData("1/2+1/3", "5/6")]
 		[InlineData("1/2-1/3", "1/6")]
+		[InlineData("{2/3}^2", "4/9")]
+		[InlineData("4^{1/2}", "4^1/2")]
 		public void DecimalsAndFractionsStayExact(string value, string expected) {
 			Assert.Equal(expected, Simplified(value));
 		}
@@ -81,6 +84,26 @@ namespace SyLib.Tests {
 		[Fact]
 		public void BuildersFoldAsTheyBuild() {
 			Assert.Equal("3*ln(x)", Expression.Ln(new MItem("x") ^ 3).ToString());
+			MItem x = new MItem("x"), y = new MItem("y");
+			MItem negatedX = MItem.Create(new MItem[] { x }, "*", MItemType.Operator, MItemOrigin.BuiltIn, true, false);
+			Assert.Equal("x*{-1+y}", (negatedX + x * y).ToString());
+			Func<MItem, MItem> toTheMinusFifth = b => MItem.Create(new MItem[] { b, -(MItem)5 }, "^", MItemType.Operator, MItemOrigin.BuiltIn, false, false);
+			Assert.Equal("x^{-5}-y^{-5}", (toTheMinusFifth(x) - toTheMinusFifth(y)).ToString());
+		}
+
+		[Fact]
+		public void OperatorsLeaveTheirOperandsAlone() {
+			MItem x = new MItem("x"), y = new MItem("y"), z = new MItem("z");
+			MItem product = -(x * y);
+			Assert.Equal("x^2*y^2", (product ^ 2).ToString());
+			Assert.Equal("-x*y", product.ToString());
+			MItem divisor = y * z;
+			Assert.Equal("{x*w}/{y*z}", ((x * new MItem("w")) / divisor).ToString());
+			Assert.Equal("x/{y*z}", (x / divisor).ToString());
+			Assert.Equal("y*z", divisor.ToString());
+			MItem subtrahend = x * z;
+			Assert.Equal("x*{y-z}", (x * y - subtrahend).ToString());
+			Assert.Equal("x*z", subtrahend.ToString());
 		}
 	}
 }
