@@ -847,8 +847,7 @@ namespace SyLib {
 		/// </summary>
 		public static MItem Parse(string value) {
 			Expression expression = new Expression();
-			MItem result = expression.ConvertToMItems(ref value);
-			return result;
+			return expression.ConvertToMItems(ref value);
 		}
 	}
 }

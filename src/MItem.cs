@@ -327,7 +327,7 @@ namespace SyLib {
 			if(c2.Negative)
 				return (MItem)1 / (c1 ^ c2.GetItemWithOptions(true, false));
 			if(c1.IsNumber() && c2.IsNumber() && !c2.Inverse) {
-				MItem power = new MItem(Math.Pow((double)c1.ToNumber(), (double)c2.ToNumber()).ToString());
+				MItem power = new MItem(Math.Pow(c1.ToNumber(), c2.ToNumber()).ToString());
 				power.Inverse = c1.Inverse;
 				return power;
 			}
@@ -436,7 +436,7 @@ namespace SyLib {
 		#region Функции перекрывающие стандартные
 
 		public override bool Equals(object obj) {
-			return (MItem)this == (MItem)obj;
+			return this == (MItem)obj;
 		}
 
 		public override int GetHashCode() {
@@ -564,7 +564,7 @@ namespace SyLib {
 		/// <param name="args">Функция или оператор</param>
 		private MItemBrackets Recomend(MItem value, MItemBrackets Oper, string args) {
 			// When the caller asks for no brackets, no checks are made at all.
-			if((int)Oper == 0)
+			if(Oper == MItemBrackets.None)
 				return MItemBrackets.None;
 			if(Oper == MItemBrackets.Invisible) {
 				if(value.negative)
@@ -616,7 +616,7 @@ namespace SyLib {
 							for(int i = 0; i < numerStructure.Count; i++) {
 								MItemBrackets temp;
 								if(numerStructure[i].Type == MItemType.Operator)
-									temp = (MItemBrackets)((numerStructure.Count > 1) ? MItemBrackets.Invisible : ((numderStructure.Count > 0) ? MItemBrackets.Visible : MItemBrackets.None));
+									temp = (numerStructure.Count > 1) ? MItemBrackets.Invisible : ((numderStructure.Count > 0) ? MItemBrackets.Visible : MItemBrackets.None);
 								else
 									temp = MItemBrackets.None;
 								numer += numerStructure[i].ToString(temp, Text, false) + Text;
@@ -631,7 +631,7 @@ namespace SyLib {
 							for(int i = 0; i < numderStructure.Count; i++) {
 								MItemBrackets temp;
 								if(numderStructure[i].Type == MItemType.Operator)
-									temp = (MItemBrackets)((numderStructure.Count > 1) ? MItemBrackets.Invisible : MItemBrackets.Visible);
+									temp = (numderStructure.Count > 1) ? MItemBrackets.Invisible : MItemBrackets.Visible;
 								else
 									temp = MItemBrackets.None;
 								numder += numderStructure[i].ToString(temp, Text, false) + Text;

@@ -264,9 +264,7 @@ namespace SyLib
                             }
                         }
 
-                        itemsToMultiply = Expression.Simplify(factor * itemsToMultiply);
-
-                        return itemsToMultiply;
+                        return Expression.Simplify(factor * itemsToMultiply);
 
                     }
                 }
@@ -459,13 +457,13 @@ namespace SyLib
         }
         /// <summary>
         /// Reduces num/den in place to lowest terms with a positive denominator; a zero denominator
-        /// raises error 57 and a zero numerator gives 0/1.
+        /// raises DivisionByZero and a zero numerator gives 0/1.
         /// </summary>
         public static void FractionReduction(ref double num, ref double den)
         {
             if (den == 0)
             {
-                throw new Exception(LangSelection.Errors[(Error)57]);
+                throw new Exception(LangSelection.Errors[Error.DivisionByZero]);
             }
 
             if (num == 0)
