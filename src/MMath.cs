@@ -22,7 +22,7 @@ namespace SyLib
                 c1[1].ToNumber() >= 2)
             {
                 MItem a, b;
-                bool abEqual;
+                bool isDifference;
 
                 // Exactly one negative term means a difference; a is the positive base and b the
                 // subtracted one, so a - b keeps the sign right.
@@ -30,26 +30,26 @@ namespace SyLib
                 {
                     a = new MItem(c1[0]);
                     b = new MItem(c2[0]);
-                    abEqual = true;
+                    isDifference = true;
                 }
                 else if (c1.Negative && !c2.Negative)
                 {
                     b = new MItem(c1[0]);
                     a = new MItem(c2[0]);
-                    abEqual = true;
+                    isDifference = true;
                 }
                 else
                 {
                     a = new MItem(c1[0]);
                     b = new MItem(c2[0]);
-                    abEqual = false;
+                    isDifference = false;
                 }
 
                 int power = c1[1].ToNumber();
 
                 // Even powers only factor as a difference of squares; a sum of even powers falls
                 // through to the cube or odd branches.
-                if (power % 2 == 0 && abEqual != false)//(a^2+-b^2)
+                if (power % 2 == 0 && isDifference)//(a^2+-b^2)
                 {
                     int newPower = power / 2;
 
@@ -65,7 +65,7 @@ namespace SyLib
                     a ^= newPower;
                     b ^= newPower;
 
-                    if (abEqual)
+                    if (isDifference)
                     {
                         result = ((a - b) * ((a ^ 2) + a * b + (b ^ 2)));
                     }
@@ -78,27 +78,27 @@ namespace SyLib
                 {
                     // Odd power n: a^n - b^n = (a - b)(a^(n-1) + a^(n-2)b + ... + b^(n-1)); for a
                     // sum the terms alternate in sign.
-                    var resultClone = MItem.Create(new MItemList(), "+",
+                    var terms = MItem.Create(new MItemList(), "+",
                                             MItemType.Operator, MItemOrigin.BuiltIn, false, false);
 
-                    bool negCopy = abEqual;
+                    bool negativeTerm = isDifference;
 
                     // ai runs 1..power so exponents of a fall from power-1 to 0 while those of b
                     // rise from 0 to power-1.
                     for (int ai = 1; ai < power + 1; ai++)
                     {
-                        resultClone.Items.Add((a ^ (power - ai)) * (b ^ (ai - 1)));
+                        terms.Items.Add((a ^ (power - ai)) * (b ^ (ai - 1)));
 
-                        // For a sum negCopy starts false, so the first term is positive and signs
+                        // For a sum negativeTerm starts false, so the first term is positive and signs
                         // alternate from there.
-                        if (!abEqual)
+                        if (!isDifference)
                         {
-                            resultClone[ai - 1].Negative = negCopy;
-                            negCopy = !negCopy;
+                            terms[ai - 1].Negative = negativeTerm;
+                            negativeTerm = !negativeTerm;
                         }
                     }
 
-                    result = ((abEqual ? a - b : a + b) * resultClone);
+                    result = ((isDifference ? a - b : a + b) * terms);
                 }
             }
 
@@ -284,11 +284,11 @@ namespace SyLib
         /// </summary>
         public static MItem PowerSimp(MItem item)
         {
-            MItemList toPower = new MItemList();//We Use Two Lists (One for numbers and the other one for factors)
-            MItemList powerValues = new MItemList();
+            MItemList exponents = new MItemList();//We Use Two Lists (One for numbers and the other one for factors)
+            MItemList bases = new MItemList();
 
-            MItemList downToPower = new MItemList();//Same with the inverse factors.
-            MItemList downPowerValues = new MItemList();
+            MItemList inverseExponents = new MItemList();//Same with the inverse factors.
+            MItemList inverseBases = new MItemList();
 
             // Both lists stay the same length as item.Items: each slot gets a real entry on one
             // side and the placeholder 1 with exponent 1 on the other, so index i lines up across
@@ -299,69 +299,69 @@ namespace SyLib
                 {
                     if (item[i].Text == "^")
                     {
-                        powerValues.Add(item[i][0]);
-                        toPower.Add(item[i][1]);
+                        bases.Add(item[i][0]);
+                        exponents.Add(item[i][1]);
                     }
                     else
                     {
-                        powerValues.Add(item[i].GetItemWithOptions(false, true));
-                        toPower.Add(1);
+                        bases.Add(item[i].GetItemWithOptions(false, true));
+                        exponents.Add(1);
                     }
 
-                    downPowerValues.Add(1);
-                    downToPower.Add(1);
+                    inverseBases.Add(1);
+                    inverseExponents.Add(1);
                 }
 
                 if (item[i].Inverse)
                 {
                     if (item[i].Text == "^")
                     {
-                        downPowerValues.Add(item[i][0]);
-                        downToPower.Add(item[i][1]);
+                        inverseBases.Add(item[i][0]);
+                        inverseExponents.Add(item[i][1]);
                     }
                     else
                     {
-                        downPowerValues.Add(item[i].GetItemWithOptions(false, true));
-                        downToPower.Add(1);
+                        inverseBases.Add(item[i].GetItemWithOptions(false, true));
+                        inverseExponents.Add(1);
                     }
 
-                    powerValues.Add(1);
-                    toPower.Add(1);
+                    bases.Add(1);
+                    exponents.Add(1);
                 }
             }
 
-            for (int i = 0; i < powerValues.Count; i++)
+            for (int i = 0; i < bases.Count; i++)
             {
-                for (int j = 0; j < powerValues.Count; j++)
+                for (int j = 0; j < bases.Count; j++)
                 {
                     // The absorbed slot becomes base 1 with exponent 1 so later passes and the
                     // output skip it.
-                    if (i != j && powerValues[i].FactorEqual(powerValues[j]))
+                    if (i != j && bases[i].FactorEqual(bases[j]))
                     {
-                        toPower[i] = toPower[i] + toPower[j];
-                        toPower[j] = 1;
-                        powerValues[j] = 1;
+                        exponents[i] = exponents[i] + exponents[j];
+                        exponents[j] = 1;
+                        bases[j] = 1;
                     }
 
-                    if (i != j && downPowerValues[i].FactorEqual(downPowerValues[j]))
+                    if (i != j && inverseBases[i].FactorEqual(inverseBases[j]))
                     {
-                        downToPower[i] = downToPower[i] + downToPower[j];
-                        downToPower[j] = 1;
-                        downPowerValues[j] = 1;
+                        inverseExponents[i] = inverseExponents[i] + inverseExponents[j];
+                        inverseExponents[j] = 1;
+                        inverseBases[j] = 1;
                     }
                 }
             }
 
-            for (int i = 0; i < powerValues.Count; i++)
+            for (int i = 0; i < bases.Count; i++)
             {
-                for (int j = 0; j < downPowerValues.Count; j++)
+                for (int j = 0; j < inverseBases.Count; j++)
                 {
                     // Bases of 1 are placeholders and must not cancel each other.
-                    if (!powerValues[i].FactorEqual((MItem)1) && !downPowerValues[j].FactorEqual((MItem)1) && powerValues[i].FactorEqual(downPowerValues[j]))
+                    if (!bases[i].FactorEqual((MItem)1) && !inverseBases[j].FactorEqual((MItem)1) && bases[i].FactorEqual(inverseBases[j]))
                     {
-                        toPower[i] = toPower[i] - downToPower[j];
-                        downToPower[j] = 1;
-                        downPowerValues[j] = 1;
+                        exponents[i] = exponents[i] - inverseExponents[j];
+                        inverseExponents[j] = 1;
+                        inverseBases[j] = 1;
                     }
                 }
             }
@@ -371,10 +371,10 @@ namespace SyLib
 
             // With one factor there is no product to build; the denominator part is still computed
             // but only used if it has items.
-            if (powerValues.Count == 1)
+            if (bases.Count == 1)
             {
-                nonInversedExpressions = powerValues[0] ^ toPower[0];
-                inversedExpressions = downPowerValues[0] ^ downToPower[0];
+                nonInversedExpressions = bases[0] ^ exponents[0];
+                inversedExpressions = inverseBases[0] ^ inverseExponents[0];
                 inversedExpressions.Inverse = !inversedExpressions.Inverse;
             }
             else
@@ -395,17 +395,17 @@ namespace SyLib
                     false,
                     false);
 
-                for (int i = 0; i < powerValues.Count; i++)
+                for (int i = 0; i < bases.Count; i++)
                 {
                     // A zero exponent leaves 1, so the factor is dropped.
-                    if (!powerValues[i].FactorEqual((MItem)1) && !toPower[i].FactorEqual((MItem)0))
+                    if (!bases[i].FactorEqual((MItem)1) && !exponents[i].FactorEqual((MItem)0))
                     {
-                        nonInversedExpressions.Items.Add(powerValues[i] ^ toPower[i]);
+                        nonInversedExpressions.Items.Add(bases[i] ^ exponents[i]);
                     }
 
-                    if (!downPowerValues[i].FactorEqual((MItem)1) && !downToPower[i].FactorEqual((MItem)0))
+                    if (!inverseBases[i].FactorEqual((MItem)1) && !inverseExponents[i].FactorEqual((MItem)0))
                     {
-                        inversedExpressions.Items.Add(downPowerValues[i] ^ downToPower[i]);
+                        inversedExpressions.Items.Add(inverseBases[i] ^ inverseExponents[i]);
                     }
                 }
             }
