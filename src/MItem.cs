@@ -71,16 +71,16 @@ namespace SyLib {
 				// For "0.25", num = 25 and den = 10^2 = 100, which reduces to 1/4. For "2.0" the
 				// fraction part is empty, so den = 10^0 = 1.
 				string temp = Convert.ToDecimal(Text).ToString("f99").TrimEnd('0');
-				string[] diviser =  temp.Split(LangSelection.sep);
+				string[] parts =  temp.Split(LangSelection.sep);
 			 
 				// The fraction is stored as a "/" operator whose two children are the reduced
 				// numerator and denominator.
-				if(diviser.Length == 2) {
+				if(parts.Length == 2) {
 					type = MItemType.Operator;
 					origin = MItemOrigin.BuiltIn;
 					text = "/";
 					double num = Convert.ToDouble(temp.Replace(LangSelection.sep.ToString(), ""));
-					double den = Math.Pow(10, diviser[1].Length);
+					double den = Math.Pow(10, parts[1].Length);
 					MMath.FractionReduction(ref num, ref den);
 					items.AddRange(new MItem[] { new MItem(num.ToString()), new MItem(den.ToString()) }); 
 				} else
@@ -129,31 +129,31 @@ namespace SyLib {
 			// Fractions are cross-multiplied: a/b + c/d = (a*d + c*b)/(b*d). This only happens
 			// when at least one side has a denominator.
 			if((c1.Text == "*" || c2.Text == "*") || (c1.Inverse || c2.Inverse)) {
-				MItemList numder1 = c1.GetDenumeratorList();
-				MItemList numder2 = c2.GetDenumeratorList();
-				if(numder1.Count != 0 || numder2.Count != 0) {
-					MItemList numer1 = c1.GetNumeratorList();
-					MItemList numer2 = c2.GetNumeratorList();
+				MItemList denominators1 = c1.GetDenumeratorList();
+				MItemList denominators2 = c2.GetDenumeratorList();
+				if(denominators1.Count != 0 || denominators2.Count != 0) {
+					MItemList numerators1 = c1.GetNumeratorList();
+					MItemList numerators2 = c2.GetNumeratorList();
 					MItem sum1 = 1;
 					MItem sum2 = 1;
-					MItem denumder = 1;
-					for(int i = 0; i < numer1.Count; i++)
-						sum1 *= numer1[i];
-					for(int i = 0; i < numder2.Count; i++) {
-						sum1 *= numder2[i];
-						denumder *= numder2[i];
+					MItem denominator = 1;
+					for(int i = 0; i < numerators1.Count; i++)
+						sum1 *= numerators1[i];
+					for(int i = 0; i < denominators2.Count; i++) {
+						sum1 *= denominators2[i];
+						denominator *= denominators2[i];
 					}
-					for(int i = 0; i < numer2.Count; i++)
-						sum2 *= numer2[i];
-					for(int i = 0; i < numder1.Count; i++) {
-						sum2 *= numder1[i];
-						denumder *= numder1[i];
+					for(int i = 0; i < numerators2.Count; i++)
+						sum2 *= numerators2[i];
+					for(int i = 0; i < denominators1.Count; i++) {
+						sum2 *= denominators1[i];
+						denominator *= denominators1[i];
 					}
 					// GetNumeratorList strips the sign of a non-product item, so each operand's
 					// own sign is put back onto its numerator product here.
 					sum1.Negative = c1.Negative ? !sum1.Negative : sum1.Negative;
 					sum2.Negative = c2.Negative ? !sum2.Negative : sum2.Negative;
-					return (sum1 + sum2) / denumder;
+					return (sum1 + sum2) / denominator;
 				}
 			}
 			MItem res = new MItem();
@@ -608,42 +608,42 @@ namespace SyLib {
 						if(negative)
 							result = SetBrackets(result, MItemBrackets.Visible);
 					} else if(Text == "*") {
-						string numer = "";
-						string numder = "";
-						MItemList numerStructure = GetNumeratorList();
-						MItemList numderStructure = GetDenumeratorList();
-						if(numerStructure.Count > 0) {
-							for(int i = 0; i < numerStructure.Count; i++) {
+						string numerator = "";
+						string denominator = "";
+						MItemList numeratorList = GetNumeratorList();
+						MItemList denominatorList = GetDenumeratorList();
+						if(numeratorList.Count > 0) {
+							for(int i = 0; i < numeratorList.Count; i++) {
 								MItemBrackets temp;
-								if(numerStructure[i].Type == MItemType.Operator)
-									temp = (numerStructure.Count > 1) ? MItemBrackets.Invisible : ((numderStructure.Count > 0) ? MItemBrackets.Visible : MItemBrackets.None);
+								if(numeratorList[i].Type == MItemType.Operator)
+									temp = (numeratorList.Count > 1) ? MItemBrackets.Invisible : ((denominatorList.Count > 0) ? MItemBrackets.Visible : MItemBrackets.None);
 								else
 									temp = MItemBrackets.None;
-								numer += numerStructure[i].ToString(temp, Text, false) + Text;
+								numerator += numeratorList[i].ToString(temp, Text, false) + Text;
 							}
 							// This removes the "*" joiner that follows the last factor.
-							numer = numer.TrimEnd(Text[0]);
+							numerator = numerator.TrimEnd(Text[0]);
 						} else
-							numer = "1";
-						if(numderStructure.Count > 0 && numerStructure.Count > 1)
-							numer = SetBrackets(numer, MItemBrackets.Invisible);
-						if(numderStructure.Count > 0) {
-							for(int i = 0; i < numderStructure.Count; i++) {
+							numerator = "1";
+						if(denominatorList.Count > 0 && numeratorList.Count > 1)
+							numerator = SetBrackets(numerator, MItemBrackets.Invisible);
+						if(denominatorList.Count > 0) {
+							for(int i = 0; i < denominatorList.Count; i++) {
 								MItemBrackets temp;
-								if(numderStructure[i].Type == MItemType.Operator)
-									temp = (numderStructure.Count > 1) ? MItemBrackets.Invisible : MItemBrackets.Visible;
+								if(denominatorList[i].Type == MItemType.Operator)
+									temp = (denominatorList.Count > 1) ? MItemBrackets.Invisible : MItemBrackets.Visible;
 								else
 									temp = MItemBrackets.None;
-								numder += numderStructure[i].ToString(temp, Text, false) + Text;
+								denominator += denominatorList[i].ToString(temp, Text, false) + Text;
 							}
-							numder = numder.TrimEnd(Text[0]);
+							denominator = denominator.TrimEnd(Text[0]);
 						}
-						if(numderStructure.Count > 1)
-							numder = SetBrackets(numder, MItemBrackets.Invisible);
-						if(numderStructure.Count == 0)
-							result += numer;
+						if(denominatorList.Count > 1)
+							denominator = SetBrackets(denominator, MItemBrackets.Invisible);
+						if(denominatorList.Count == 0)
+							result += numerator;
 						else
-							result += numer + "/" + numder;
+							result += numerator + "/" + denominator;
 						// Under "/" or "^", the caller's bracket request is used as it is, with no
 						// Recomend check.
 						if(OperTxt == "/" || OperTxt == "^")
