@@ -6,7 +6,7 @@ namespace SyLib {
 
 	public class Expression {
 
-		private Stack stk;
+		private Stack argumentCounts;
 		private Stack result;
 		private Stack stack;
 		private int prior;
@@ -23,16 +23,16 @@ namespace SyLib {
 			// ln of a product becomes a sum of logarithms. Factors marked Inverse are taken
 			// without the flag and subtracted, so ln(x/y) = ln x − ln y.
 			if (item.Text == "*") {
-				MItem item2 = (MItem)0;
+				MItem sum = (MItem)0;
 				for (int i = 0; i < item.Items.Count; i++) {
 					if(item[i].Inverse) {
-						item2 -= Ln(item[i].GetItemWithOptions(false, true));
+						sum -= Ln(item[i].GetItemWithOptions(false, true));
 					}
 					else {
-						item2 += Ln(item[i]);
+						sum += Ln(item[i]);
 					}
 				}
-				return item2;
+				return sum;
 			}
 			else {
 				// ln(1) folds to 0. Any other argument stays as an Ln function node.
@@ -53,16 +53,16 @@ namespace SyLib {
 				return item[1] * Expression.Lg(new MItem(item.Negative ? -item[0] : item[0]));
 			}
 			if (item.Text == "*") {
-				MItem item2 = (MItem)0;
+				MItem sum = (MItem)0;
 				for (int i = 0; i < item.Items.Count; i++) {
 					if (item[i].Inverse) {
-						item2 -= Lg(item[i].GetItemWithOptions(false, true));
+						sum -= Lg(item[i].GetItemWithOptions(false, true));
 					}
 					else {
-						item2 += Lg(item[i]);
+						sum += Lg(item[i]);
 					}
 				}
-				return item2;
+				return sum;
 			}
 			else {
 				if (item == (MItem)1) {
@@ -206,12 +206,12 @@ namespace SyLib {
 			}
 
 			for (int i = 0; i < item.Items.Count; i++) {
-				MItem item2 = MItem.Create(item.Items[i]);
+				MItem term = MItem.Create(item.Items[i]);
 				int j = i + 1;
 				while (j < item.Items.Count) {
-					MItem result2 = item2 + item.Items[j];
-					if (result2.Text != "+") {
-						item2 = result2;
+					MItem sum = term + item.Items[j];
+					if (sum.Text != "+") {
+						term = sum;
 						item.Items.RemoveAt(j);
 					}
 					else {
@@ -219,10 +219,10 @@ namespace SyLib {
 					}
 				}
 				if ((object)result == null) {
-					result = item2;
+					result = term;
 				}
 				else {
-					result = result + item2;
+					result = result + term;
 				}
 			}
 			return result;
@@ -510,8 +510,8 @@ namespace SyLib {
 			// Reciprocals are differentiated through the quotient rule. An operand other than
 			// Variable is skipped here, because its derivative is 0 whatever its flags.
 			if (item.Inverse && (item.Type != MItemType.Operand || item.Text == Variable)) {
-				MItem item2 = item.GetItemWithOptions(false, true);
-				return -Expression.Differentiate(item2, Variable) / (item2 ^ (MItem)2);
+				MItem denominator = item.GetItemWithOptions(false, true);
+				return -Expression.Differentiate(denominator, Variable) / (denominator ^ (MItem)2);
 			}
 			else if (item.Type == MItemType.Operator) {
 				if (item.Text == "+") {
@@ -526,11 +526,11 @@ namespace SyLib {
 					// + xyz'.
 					result = (MItem)0;
 					for (int i = 0, count = item.Items.Count; i < count; i++) {
-						MItem result2 = (MItem)1;
+						MItem term = (MItem)1;
 						for (int j = 0; j < count; j++) {
-							result2 = result2 * (i == j ? Expression.Differentiate(item[j], Variable) : item[j]);
+							term = term * (i == j ? Expression.Differentiate(item[j], Variable) : item[j]);
 						}
-						result = result + result2;
+						result = result + term;
 					}
 				}
 				else if (item.Text == "-" && item.Items.Count == 1) {
@@ -659,13 +659,13 @@ namespace SyLib {
 		/// <summary>
 		/// Pops one entry from the operator stack and builds its node from the result stack. If a
 		/// bracket closes a function call, the function's Items are first padded to the argument
-		/// count kept on stk, so the function pops one result per argument.
+		/// count kept on argumentCounts, so the function pops one result per argument.
 		/// </summary>
 		private void PushFromStack() {
 			MItem item = (MItem)stack.Pop();
-			MItem item2 = stack.Count > 0 ? (MItem)stack.Peek() : null;
-			if (item.Type == MItemType.Bracket && stack.Count > 0 && item2.Type == MItemType.Function)
-				item2.Items.AddRange(new MItemList((int)stk.Pop() - item2.Items.Count));
+			MItem top = stack.Count > 0 ? (MItem)stack.Peek() : null;
+			if (item.Type == MItemType.Bracket && stack.Count > 0 && top.Type == MItemType.Function)
+				top.Items.AddRange(new MItemList((int)argumentCounts.Pop() - top.Items.Count));
 			if (item.Type == MItemType.Function || item.Type == MItemType.Operator) {
 				MItem[] items = new MItem[item.Items.Count];
 				// Results are popped in reverse so the children keep their left-to-right order.
@@ -677,7 +677,7 @@ namespace SyLib {
 			}
 			// prior always tracks the priority of the new top of the stack, or 0 when the stack is
 			// empty. The loops in ConvertToMItems depend on this to stop.
-			prior = stack.Count > 0 ? Priority(item2.Text) : 0;
+			prior = stack.Count > 0 ? Priority(top.Text) : 0;
 		}
 
 		/// <summary>
@@ -741,20 +741,20 @@ namespace SyLib {
 				value = "#";
 			prior = 0 ;
 			stack = new Stack();
-			stk = new Stack();
+			argumentCounts = new Stack();
 			result = new Stack();
 			string curr = " ", prev = " ";
 			// Empty input is replaced with "#" so that value[0] can be read; the result is then a
 			// single operand built from that token.
 			char next = value[0];
-			bool negativeVal = false;
-			bool @operator = false;
+			bool unary = false;
+			bool isParam_p = false;
 			bool isParam_n, isParam_c = false;
 			isParam_n = IsParam(ref next);
 			int prevpr = 0, pr = 0, startInd = 0, j = 0;
-			// @operator takes the previous character's isParam_c at the end of each pass, so the
+			// isParam_p takes the previous character's isParam_c at the end of each pass, so the
 			// next pass can tell where a run of letters, digits or separators starts.
-			for (int maxJ = value.Length; j < maxJ; j++, @operator = isParam_c) {
+			for (int maxJ = value.Length; j < maxJ; j++, isParam_p = isParam_c) {
 				isParam_c = isParam_n;
 				if (!isParam_c)
 					curr = next.ToString();
@@ -763,7 +763,7 @@ namespace SyLib {
 				if (isParam_c) {
 					// A name or number token starts at the first parameter character that follows
 					// a non-parameter character.
-					if (isParam_c != @operator) {
+					if (isParam_c != isParam_p) {
 						startInd = j;
 					}
 					// The scan keeps going while the next character still belongs to the token, so
@@ -791,7 +791,7 @@ namespace SyLib {
 						// innermost call. It then flushes pending operators down to the bracket,
 						// which has priority 0, so the finished argument sits as one item on the
 						// result stack.
-						stk.Push((int)stk.Pop() + 1);
+						argumentCounts.Push((int)argumentCounts.Pop() + 1);
 						while (prior > 1) {
 							PushFromStack();
 						}
@@ -803,27 +803,27 @@ namespace SyLib {
 					// binary. "!" stays postfix, so an operator after it is binary, as in "3!-1".
 					if (j != 0 && (prevpr != 0 || prev == "}" || prev == ")")) {
 						if(prevpr > 0 && prevpr < 12) {
-							negativeVal = prev != "!";
+							unary = prev != "!";
 						}
-						else negativeVal = false;
+						else unary = false;
 					}
-					else negativeVal = true;
+					else unary = true;
 
 					// A unary operator is pushed without first popping lower-priority operators,
 					// so it binds to the operand that follows it.
-					if (!negativeVal) {
+					if (!unary) {
 						while (prior >= pr) {
 							PushFromStack();
 						}
 					}
 					// Binary operators get two child slots. Unary operators and "!" get one, and
 					// PushFromStack later pops exactly that many results.
-					stack.Push(new MItem(new MItemList(!negativeVal && curr != "!" ? 2 : 1), curr, MItemType.Operator, MItemOrigin.BuiltIn, false, false));
+					stack.Push(new MItem(new MItemList(!unary && curr != "!" ? 2 : 1), curr, MItemType.Operator, MItemOrigin.BuiltIn, false, false));
 					prior = Expression.Priority(curr);
 				}//IF IS OPERATOR
 				else if ((next == '(' || next == '{')) {
 					next = '{';
-					stk.Push(1);
+					argumentCounts.Push(1);
 					while (prior >= pr) {
 						PushFromStack();
 					}
